@@ -1,5 +1,4 @@
 namespace ACT {
-    enum Status { Pass, Warn, Fail, Info, Skip }
 
     static class Config {
         public const string AppName = "Advantage Cloud - Connection Tool";
