@@ -72,8 +72,8 @@ namespace ACT
                 Step(2, "Checking your local network...", TestLocalNetwork);
                 Step(10, "Checking name lookups (DNS)...", TestDns);
                 Step(16, "Checking your internet connection...", TestInternetBaseline);
-                Step(22, "Checking connect.torrivel.net...", TestConnectSite);
-                Step(27, "Pinging secure.torrivel.net...", TestSecurePing);
+                Step(22, "Checking " + Config.ConnectHost + "...", TestConnectSite);
+                Step(27, "Pinging " + Config.SecureHost + "...", TestSecurePing);
 
                 Step(32, "Checking the " + DataCenter + " gateway...", TestGateway);
                 Step(40, "Measuring latency to the data center...", TestLatency);
@@ -259,7 +259,7 @@ namespace ACT
                 }
                 if (_wifiSignal >= 0)
                     Add("Your network", "Wi-Fi signal",
-                        _wifiSignal >= 80 ? Status.Pass : _wifiSignal >= 60 ? Status.Warn : Status.Fail,
+                        _wifiSignal >= 80 ? Status.Pass : _wifiSignal >= Config.WifiSignalWarn ? Status.Warn : Status.Fail,
                         string.Format("{0}% on \"{1}\" ({2}{3})", _wifiSignal, ssid, radio, rate != string.Empty ? ", " + rate + " Mbps" : string.Empty));
             }
 
@@ -288,8 +288,8 @@ namespace ACT
                 _vpn ? "Active: " + string.Join(", ", vpnAdapters.Select(n => n.Description).ToArray()) + ". A VPN can add delay - try without it." : "None active");
 
             IWebProxy proxy = WebRequest.GetSystemWebProxy();
-            Uri pu = proxy.GetProxy(new Uri("https://connect.torrivel.net"));
-            bool usingProxy = pu != null && pu.Host != "connect.torrivel.net";
+            Uri pu = proxy.GetProxy(new Uri("https://" + Config.ConnectHost));
+            bool usingProxy = pu != null && pu.Host != Config.ConnectHost;
             Add("Your network", "Web proxy", usingProxy ? Status.Warn : Status.Pass,
                 usingProxy ? "Traffic goes through proxy " + pu.Authority + " - proxies often slow down or break the RD Gateway." : "No proxy");
 
@@ -302,7 +302,7 @@ namespace ACT
 
         void TestDns()
         {
-            foreach (string name in new[] { Gateway, "connect.torrivel.net", "secure.torrivel.net" })
+            foreach (string name in new[] { Gateway, Config.ConnectHost, Config.SecureHost })
             {
                 var sw = Stopwatch.StartNew();
                 try
@@ -322,7 +322,7 @@ namespace ACT
         void TestInternetBaseline()
         {
             // a big, fast site that is NOT the data center: separates "my internet is slow" from "Torrivel is slow"
-            HttpResult t = HttpGet("https://speed.cloudflare.com/cdn-cgi/trace", 8000, true);
+            HttpResult t = HttpGet(Config.TraceUrl, 8000, true);
             if (t.Body != null)
                 foreach (string line in t.Body.Split('\n'))
                 {
@@ -333,7 +333,7 @@ namespace ACT
             var samples = new List<double>();
             for (int i = 0; i < 5 && !_stop; i++)
             {
-                double ms = TcpConnectMs("speed.cloudflare.com", 443, 3000);
+                double ms = TcpConnectMs(Config.SpeedHost, 443, 3000);
                 if (ms >= 0) samples.Add(ms);
             }
             _baseLatency = Avg(samples);
@@ -348,10 +348,10 @@ namespace ACT
 
         void TestConnectSite()
         {
-            HttpResult r = HttpGet("https://connect.torrivel.net/", 10000);
+            HttpResult r = HttpGet("https://" + Config.ConnectHost + "/", 10000);
             if (r.Code > 0)
             {
-                Add("Torrivel services", "connect.torrivel.net", r.Ms > 1500 ? Status.Warn : Status.Pass,
+                Add("Torrivel services", Config.ConnectHost, r.Ms > 1500 ? Status.Warn : Status.Pass,
                     string.Format("Responding (HTTP {0}) in {1:0} ms{2}", r.Code, r.Ms,
                                   _lastCertErrors != SslPolicyErrors.None ? " - certificate warning: " + _lastCertErrors : string.Empty));
 
@@ -365,7 +365,7 @@ namespace ACT
                 }
             }
             else
-                Add("Torrivel services", "connect.torrivel.net", Status.Fail,
+                Add("Torrivel services", Config.ConnectHost, Status.Fail,
                     "Not reachable: " + r.Error + ". The Client Connect shortcut needs this site.");
         }
 
@@ -374,22 +374,22 @@ namespace ACT
             var samples = new List<double>(); int timeouts = 0;
             for (int i = 0; i < 4 && !_stop; i++)
             {
-                double ms = PingMs("secure.torrivel.net", 2000);
+                double ms = PingMs(Config.SecureHost, 2000);
                 if (ms < 0) timeouts++; else samples.Add(ms);
                 Thread.Sleep(200);
             }
             if (samples.Count == 0)
             {
-                double tcp = TcpConnectMs("secure.torrivel.net", 443, 3000);
-                Add("Torrivel services", "secure.torrivel.net", tcp >= 0 ? Status.Warn : Status.Fail,
+                double tcp = TcpConnectMs(Config.SecureHost, 443, 3000);
+                Add("Torrivel services", Config.SecureHost, tcp >= 0 ? Status.Warn : Status.Fail,
                     tcp >= 0 ? string.Format("No ping reply, but the site answers on HTTPS ({0:0} ms) - ping is probably blocked on this network.", tcp)
                              : "No ping reply and not reachable on HTTPS.");
             }
             else
             {
                 double a = Avg(samples);
-                Add("Torrivel services", "secure.torrivel.net (ping)",
-                    timeouts > 0 ? Status.Warn : Grade(a, 80, 150),
+                Add("Torrivel services", Config.SecureHost + " (ping)",
+                    timeouts > 0 ? Status.Warn : Grade(a, Config.LatencyGood, Config.LatencyFair),
                     string.Format("{0}/4 replies, {1:0} ms average", 4 - timeouts, a));
             }
         }
@@ -456,11 +456,11 @@ namespace ACT
             _gwJitter = Jitter(chosen);
             _gwLoss = (_icmpToGateway ? icmpLost : tcpLost) * 100.0 / 20;
 
-            Add(group, "Latency (round trip)", Grade(_gwLatency, 80, 150),
+            Add(group, "Latency (round trip)", Grade(_gwLatency, Config.LatencyGood, Config.LatencyFair),
                 string.Format("{0:0} ms average, {1:0}-{2:0} ms range ({3})", _gwLatency,
                     chosen.Count > 0 ? chosen.Min() : 0, chosen.Count > 0 ? chosen.Max() : 0, _icmpToGateway ? "ping" : "TCP handshake - ping is blocked"));
-            Add(group, "Jitter (latency changes)", Grade(_gwJitter, 20, 50),
-                string.Format("{0:0} ms{1}", _gwJitter, _gwJitter > 50 ? " - unstable connection, typing and mouse will feel laggy" : string.Empty));
+            Add(group, "Jitter (latency changes)", Grade(_gwJitter, Config.JitterGood, Config.JitterFair),
+                string.Format("{0:0} ms{1}", _gwJitter, _gwJitter > Config.JitterFair ? " - unstable connection, typing and mouse will feel laggy" : string.Empty));
             Add(group, "Packet loss", _gwLoss == 0 ? Status.Pass : _gwLoss <= 5 ? Status.Warn : Status.Fail,
                 string.Format("{0:0}% of 20 checks failed", _gwLoss));
         }
@@ -468,7 +468,7 @@ namespace ACT
         void TestMtu()
         {
             string group = "Data center " + DataCenter;
-            string target = _icmpToGateway ? Gateway : (PingMs("secure.torrivel.net", 1500) >= 0 ? "secure.torrivel.net" : null);
+            string target = _icmpToGateway ? Gateway : (PingMs(Config.SecureHost, 1500) >= 0 ? Config.SecureHost : null);
             if (target == null)
             { Add(group, "Packet size (MTU)", Status.Info, "Skipped - ping is blocked on this network."); return; }
 
@@ -523,7 +523,7 @@ namespace ACT
             // download: 25 MB from a large content delivery network
             try
             {
-                var req = (HttpWebRequest)WebRequest.Create("https://speed.cloudflare.com/__down?bytes=25000000");
+                var req = (HttpWebRequest)WebRequest.Create(Config.DownloadUrl);
                 req.Timeout = 15000; req.ReadWriteTimeout = 15000; req.KeepAlive = false;
                 var sw = Stopwatch.StartNew();
                 long bytes = 0;
@@ -535,7 +535,7 @@ namespace ACT
                     while (!_stop && sw.Elapsed.TotalSeconds < 12 && (n = s.Read(buffer, 0, buffer.Length)) > 0) bytes += n;
                 }
                 _down = bytes * 8.0 / sw.Elapsed.TotalSeconds / 1000000;
-                Add("Internet speed", "Download", _down >= 10 ? Status.Pass : _down >= 3 ? Status.Warn : Status.Fail,
+                Add("Internet speed", "Download", _down >= Config.DownGood ? Status.Pass : _down >= Config.DownFair ? Status.Warn : Status.Fail,
                     string.Format("{0:0.0} Mbps", _down));
             }
             catch (Exception ex) { Add("Internet speed", "Download", Status.Info, "Could not run the download test: " + ex.Message); }
@@ -546,7 +546,7 @@ namespace ACT
             {
                 var data = new byte[8 * 1024 * 1024];
                 new Random().NextBytes(data);
-                var req = (HttpWebRequest)WebRequest.Create("https://speed.cloudflare.com/__up");
+                var req = (HttpWebRequest)WebRequest.Create(Config.UploadUrl);
                 req.Method = "POST"; req.ContentType = "application/octet-stream"; req.ContentLength = data.Length;
                 req.AllowWriteStreamBuffering = false; req.Timeout = 30000; req.ReadWriteTimeout = 30000; req.KeepAlive = false;
                 var sw = Stopwatch.StartNew();
@@ -562,7 +562,7 @@ namespace ACT
                 }
                 using (WebResponse resp = req.GetResponse()) { }
                 _up = data.Length * 8.0 / sw.Elapsed.TotalSeconds / 1000000;
-                Add("Internet speed", "Upload", _up >= 3 ? Status.Pass : _up >= 1 ? Status.Warn : Status.Fail,
+                Add("Internet speed", "Upload", _up >= Config.UpGood ? Status.Pass : _up >= Config.UpFair ? Status.Warn : Status.Fail,
                     string.Format("{0:0.0} Mbps", _up));
             }
             catch (Exception ex) { Add("Internet speed", "Upload", Status.Info, "Could not run the upload test: " + ex.Message); }
@@ -681,7 +681,7 @@ namespace ACT
 
                     bool udp = udpRtt > 0;
                     _rdpRtt = udp ? udpRtt : tcpRtt;
-                    Add("This Remote Desktop session", "RDP round-trip time", Grade(_rdpRtt, 80, 150),
+                    Add("This Remote Desktop session", "RDP round-trip time", Grade(_rdpRtt, Config.LatencyGood, Config.LatencyFair),
                         string.Format("{0:0} ms (measured by Remote Desktop itself)", _rdpRtt));
                     Add("This Remote Desktop session", "RDP transport", udp ? Status.Pass : Status.Warn,
                         udp ? "UDP + TCP (best)" : "TCP only - UDP is blocked somewhere (port 3391 to the gateway). Works, but feels slower on long-distance or lossy connections.");
@@ -776,8 +776,8 @@ namespace ACT
             while (!_stop && total.Elapsed < span)
             {
                 var tick = Stopwatch.StartNew();
-                double ms = _icmpToGateway ? PingMs(Gateway, 2000) : TcpConnectMs(Gateway, 443, 2000);
-                if (ms < 0 && _icmpToGateway) ms = TcpConnectMs(Gateway, 443, 2000);
+                double ms = _icmpToGateway ? PingMs(Gateway, Config.SampleTimeoutMs) : TcpConnectMs(Gateway, 443, Config.SampleTimeoutMs);
+                if (ms < 0 && _icmpToGateway) ms = TcpConnectMs(Gateway, 443, Config.SampleTimeoutMs);
 
                 _stabSamples++;
                 if (ms < 0)
@@ -807,10 +807,10 @@ namespace ACT
             _stabJitter = Jitter(samples);
             double lossPct = _stabTimeouts * 100.0 / _stabSamples;
 
-            Add(group, "Average latency", Grade(_stabAvg, 80, 150),
+            Add(group, "Average latency", Grade(_stabAvg, Config.LatencyGood, Config.LatencyFair),
                 string.Format("{0:0} ms over {1} checks (worst {2:0} ms)", _stabAvg, _stabSamples, _stabMax));
-            Add(group, "Jitter", Grade(_stabJitter, 20, 50), string.Format("{0:0} ms", _stabJitter));
-            Add(group, "Timeouts", _stabTimeouts == 0 ? Status.Pass : lossPct <= 1 ? Status.Warn : Status.Fail,
+            Add(group, "Jitter", Grade(_stabJitter, Config.JitterGood, Config.JitterFair), string.Format("{0:0} ms", _stabJitter));
+            Add(group, "Timeouts", _stabTimeouts == 0 ? Status.Pass : lossPct <= Config.LossFair ? Status.Warn : Status.Fail,
                 string.Format("{0} of {1} checks timed out ({2:0.0}%)", _stabTimeouts, _stabSamples, lossPct));
             Add(group, "Drop-outs", _stabMaxRun >= 3 ? Status.Fail : Status.Pass,
                 _stabMaxRun >= 3 ? string.Format("Connection dropped for {0}+ seconds in a row - long enough for Remote Desktop to freeze or reconnect", _stabMaxRun)
@@ -827,7 +827,7 @@ namespace ACT
             var sb = new StringBuilder();
             var verdict = Verdict();
 
-            sb.AppendLine("Advantage Cloud - Connection Tool");
+            sb.AppendLine(Config.AppName);
             sb.AppendLine("Torrivel Healthcare Solutions");
             sb.AppendLine(new string('=', 78));
             sb.AppendLine(string.Format("Test started : {0:yyyy-MM-dd HH:mm:ss}   ({1:0} min)", started, (DateTime.Now - started).TotalMinutes));
@@ -877,14 +877,14 @@ namespace ACT
 
             var problems = new List<string>();
             if (!_gatewayReachable) problems.Add("the data center gateway could not be reached");
-            if (lat > 150) problems.Add(string.Format("high latency ({0:0} ms)", lat));
-            if (jitter > 50) problems.Add(string.Format("unstable latency / jitter ({0:0} ms)", jitter));
-            if (loss > 1) problems.Add(string.Format("timeouts ({0:0.0}% of checks)", loss));
+            if (lat > Config.LatencyFair) problems.Add(string.Format("high latency ({0:0} ms)", lat));
+            if (jitter > Config.JitterFair) problems.Add(string.Format("unstable latency / jitter ({0:0} ms)", jitter));
+            if (loss > Config.LossFair) problems.Add(string.Format("timeouts ({0:0.0}% of checks)", loss));
             if (_stabMaxRun >= 3) problems.Add(string.Format("drop-outs of {0}+ seconds", _stabMaxRun));
-            if (_down >= 0 && _down < 3) problems.Add(string.Format("slow download speed ({0:0.0} Mbps)", _down));
-            if (_up >= 0 && _up < 1) problems.Add(string.Format("slow upload speed ({0:0.0} Mbps)", _up));
-            if (_results.Any(r => r.Status == Status.Fail && r.Group == "Torrivel services" && r.Name.StartsWith("connect.torrivel.net")))
-                problems.Add("connect.torrivel.net is not reachable (Client Connect will not work)");
+            if (_down >= 0 && _down < Config.DownFair) problems.Add(string.Format("slow download speed ({0:0.0} Mbps)", _down));
+            if (_up >= 0 && _up < Config.UpFair) problems.Add(string.Format("slow upload speed ({0:0.0} Mbps)", _up));
+            if (_results.Any(r => r.Status == Status.Fail && r.Group == "Torrivel services" && r.Name.StartsWith(Config.ConnectHost)))
+                problems.Add(Config.ConnectHost + " is not reachable (Client Connect will not work)");
             if (_results.Any(r => r.Status == Status.Fail && r.Name == "General internet access"))
                 problems.Add("general internet access failed");
             if (_results.Any(r => r.Status == Status.Fail && r.Group == "Name lookup (DNS)"))
@@ -895,14 +895,14 @@ namespace ACT
             int fails = _results.Count(r => r.Status == Status.Fail);
             if (problems.Count == 0 && fails > 0) problems.Add(fails + " check(s) failed (see FAIL lines below)");
 
-            bool localSlow = _routerLoss > 0 || _routerLatency > 20 || (_onWifi && _wifiSignal >= 0 && _wifiSignal < 60);
-            bool ispSlow = _baseLatency > 120 || (_down >= 0 && _down < 3);
+            bool localSlow = _routerLoss > 0 || _routerLatency > 20 || (_onWifi && _wifiSignal >= 0 && _wifiSignal < Config.WifiSignalWarn);
+            bool ispSlow = _baseLatency > 120 || (_down >= 0 && _down < Config.DownFair);
 
             // suggestions
             if (_onWifi) _suggestions.Add("Connect this computer to the router with a network cable instead of Wi-Fi, or move closer to the Wi-Fi router.");
             if (localSlow) _suggestions.Add("Restart your modem and router (unplug for 30 seconds).");
-            if (ispSlow || loss > 1) _suggestions.Add("Pause large downloads, video streaming, cloud backups (OneDrive, Dropbox) and video calls on your network while using Advantage.");
-            if (ispSlow || loss > 1 || lat > 150) _suggestions.Add("If this keeps happening, contact your internet provider with this report - speeds, latency and timeouts are listed below.");
+            if (ispSlow || loss > Config.LossFair) _suggestions.Add("Pause large downloads, video streaming, cloud backups (OneDrive, Dropbox) and video calls on your network while using Advantage.");
+            if (ispSlow || loss > Config.LossFair || lat > Config.LatencyFair) _suggestions.Add("If this keeps happening, contact your internet provider with this report - speeds, latency and timeouts are listed below.");
             if (_vpn) _suggestions.Add("Disconnect your VPN and test again.");
             if (_results.Any(r => r.Name == "Web proxy" && r.Status == Status.Warn)) _suggestions.Add("Ask your IT person to exclude *.torrivel.net from the web proxy / HTTPS inspection.");     
             if (_results.Any(r => r.Name == "RDP over UDP" && r.Status == Status.Warn) || _results.Any(r => r.Name == "RDP transport" && r.Status == Status.Warn)) _suggestions.Add("Ask your IT person to allow outbound UDP port 3391 to the Torrivel gateway, so Remote Desktop can use the faster UDP transport.");

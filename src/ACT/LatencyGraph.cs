@@ -56,7 +56,7 @@ namespace ACT
                 // slow line
                 using (Pen slow = new Pen(Color.FromArgb(200, 220, 60, 60)) { DashStyle = DashStyle.Dash })
                 {
-                    float y = area.Bottom - (float)(150.0 / top * area.Height);
+                    float y = area.Bottom - (float)(Config.LatencyFair / top * area.Height);
                     g.DrawLine(slow, area.Left, y, area.Right, y);
                 }
                 g.DrawString("Live latency to the data center (red dashed line = slow; red bars = timeouts)",

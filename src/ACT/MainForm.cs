@@ -27,7 +27,7 @@ namespace ACT
 
         public MainForm()
         {
-            Text = "Advantage Cloud - Connection Tool";
+            Text = Config.AppName;
             Font = new Font("Segoe UI", 9F);
             ClientSize = new Size(1040, 780);
             MinimumSize = new Size(900, 660);
@@ -157,7 +157,7 @@ namespace ACT
             if (_dc.SelectedIndex <= 0)
             {
                 MessageBox.Show(this, "Please select the data center you connect to.\n\nIf you are not sure, ask Torrivel support.",
-                    "Advantage Cloud - Connection Tool", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    Config.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
             string[] dc = Config.DataCenters[_dc.SelectedIndex - 1];
@@ -233,7 +233,7 @@ namespace ACT
                 ok.Count > 0 ? ok.Average() : 0,
                 ok.Count > 0 ? ok.Max() : 0,
                 timeouts);
-            _live.ForeColor = (ms < 0 || ms > 150) ? Color.FromArgb(200, 40, 40) : Dark;
+            _live.ForeColor = (ms < 0 || ms > Config.LatencyFair) ? Color.FromArgb(200, 40, 40) : Dark;
         }
 
         private void OnFinished(string report)
