@@ -12,9 +12,9 @@ namespace ACT.Tests
 {
     public class MainFormTests
     {
-        static ComboBox DataCenterBox(MainForm f)
+        static ComboBox Box(Control f, string item)
         {
-            return Descendants(f).OfType<ComboBox>().First(c => c.Items.Contains("-- select --"));
+            return Descendants(f).OfType<ComboBox>().First(c => c.Items.Contains(item));
         }
 
         static IEnumerable<Control> Descendants(Control c)
@@ -48,12 +48,12 @@ namespace ACT.Tests
         {
             using (var f = new MainForm())
             {
-                var names = DataCenterBox(f).Items.Cast<string>().ToArray();
+                var names = Box(f, "-- select --").Items.Cast<string>().ToArray();
                 Assert.Equal(new[] { "-- select --" }.Concat(Config.DataCenters.Select(d => d[0])), names);
             }
             MainForm.SaveSetting("DataCenter", "US-West-2b");
             using (var f = new MainForm())
-                Assert.Equal("US-West-2b", DataCenterBox(f).SelectedItem);
+                Assert.Equal("US-West-2b", Box(f, "-- select --").SelectedItem);
         }
 
         [Fact]
@@ -63,8 +63,8 @@ namespace ACT.Tests
             using (var f = new MainForm())
             {
                 f.Show();
-                DataCenterBox(f).SelectedIndex = 1;
-                Descendants(f).OfType<ComboBox>().First(c => c.Items.Contains("1 minute")).SelectedItem = "1 minute";
+                Box(f, "-- select --").SelectedIndex = 1;
+                Box(f, "1 minute").SelectedItem = "1 minute";
                 Label status = Find<Label>(f, "Select your data center"), live = Find<Label>(f, "Live latency:");
                 Find<Button>(f, "Start test").PerformClick();
                 PumpUntil(() => live.Text != "Live latency: -");

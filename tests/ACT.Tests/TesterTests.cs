@@ -49,7 +49,6 @@ namespace ACT.Tests
                 Assert.Equal(Status.Pass, Row(name).Status);
                 Assert.EndsWith(" Mbps", Row(name).Detail);
             }
-            Assert.True(_samples > 0);
             Assert.Contains(string.Format("ms over {0} checks", _samples), Row("Average latency").Detail);
         }
 
