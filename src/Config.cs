@@ -1,5 +1,4 @@
 namespace ACT {
-
     static class Config {
         public const string AppName = "Advantage Cloud - Connection Tool";
 
