@@ -498,15 +498,17 @@ namespace ACT
             for (int ttl = 1; ttl <= 20 && !_stop; ttl++)
             {
                 PingReply reply = null;
+                var hopTime = Stopwatch.StartNew();   // time-exceeded replies carry no round-trip time of their own
                 try { using (var p = new Ping()) reply = p.Send(Gateway, 1000, new byte[32], new PingOptions(ttl, true)); }
                 catch { }
                 if (reply == null || (reply.Status != IPStatus.Success && reply.Status != IPStatus.TtlExpired))
                 { hops.Add(string.Format("{0,2}  *", ttl)); continue; }
                 answered++;
-                hops.Add(string.Format("{0,2}  {1,-16} {2} ms", ttl, reply.Address, reply.RoundtripTime));
-                if (bigJump == null && ttl > 1 && reply.RoundtripTime - prev > 80 && prev > 0)
-                    bigJump = string.Format("Delay jumps from {0} ms to {1} ms at hop {2} ({3})", prev, reply.RoundtripTime, ttl, reply.Address);
-                prev = reply.RoundtripTime;
+                long ms = reply.Status == IPStatus.TtlExpired ? hopTime.ElapsedMilliseconds : reply.RoundtripTime;
+                hops.Add(string.Format("{0,2}  {1,-16} {2} ms", ttl, reply.Address, ms));
+                if (bigJump == null && ttl > 1 && ms - prev > 80 && prev > 0)
+                    bigJump = string.Format("Delay jumps from {0} ms to {1} ms at hop {2} ({3})", prev, ms, ttl, reply.Address);
+                prev = ms;
                 if (reply.Status == IPStatus.Success) break;
             }
             _facts["Route to gateway"] = Environment.NewLine + string.Join(Environment.NewLine, hops.Select(h => "      " + h).ToArray());
@@ -547,13 +549,13 @@ namespace ACT
                 var data = new byte[8 * 1024 * 1024];
                 new Random().NextBytes(data);
                 var req = (HttpWebRequest)WebRequest.Create(Config.UploadUrl);
-                req.Method = "POST"; req.ContentType = "application/octet-stream"; req.ContentLength = data.Length;
+                req.Method = "POST"; req.ContentType = "application/octet-stream"; req.SendChunked = true;   // the 20 s limit can end it early
                 req.AllowWriteStreamBuffering = false; req.Timeout = 30000; req.ReadWriteTimeout = 30000; req.KeepAlive = false;
                 var sw = Stopwatch.StartNew();
+                int off = 0;
                 using (Stream s = req.GetRequestStream())
                 {
                     const int chunk = 65536;
-                    int off = 0;
                     while (off < data.Length && !_stop && sw.Elapsed.TotalSeconds < 20)
                     {
                         s.Write(data, off, Math.Min(chunk, data.Length - off));
@@ -561,7 +563,7 @@ namespace ACT
                     }
                 }
                 using (WebResponse resp = req.GetResponse()) { }
-                _up = data.Length * 8.0 / sw.Elapsed.TotalSeconds / 1000000;
+                _up = Math.Min(off, data.Length) * 8.0 / sw.Elapsed.TotalSeconds / 1000000;
                 Add("Internet speed", "Upload", _up >= Config.UpGood ? Status.Pass : _up >= Config.UpFair ? Status.Warn : Status.Fail,
                     string.Format("{0:0.0} Mbps", _up));
             }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -17,10 +18,11 @@ namespace ACT.Tests
             Assert.Contains(Config.ConnectHost, File.ReadAllText("/etc/hosts"));
         }
 
-        void Run(string gateway)
+        void Run(string gateway, int stopAtPercent = 100)
         {
             RequireStandInNetwork();
             var t = new Tester { DataCenter = Config.DataCenters[0][0], Gateway = gateway, StabilityMinutes = 1 };
+            t.Progress += (pct, text) => { if (pct >= stopAtPercent) t.Stop(); };
             t.Result += _rows.Add;
             t.Sample += ms => _samples++;
             t.Finished += report => _report = report;
@@ -50,6 +52,21 @@ namespace ACT.Tests
                 Assert.EndsWith(" Mbps", Row(name).Detail);
             }
             Assert.Contains(string.Format("ms over {0} checks", _samples), Row("Average latency").Detail);
+        }
+
+        static void TrafficControl(string args)
+        {
+            Process.Start("tc", "qdisc " + args).WaitForExit();
+        }
+
+        [Fact]
+        public void ASlowUploadLinkIsStillMeasured()
+        {
+            TrafficControl("add dev eth0 root tbf rate 2mbit burst 32kbit latency 400ms");   // upload only
+            try { Run(Config.DataCenters[0][1], 63); }
+            finally { TrafficControl("del dev eth0 root"); }
+
+            Assert.Equal(Status.Warn, Row("Upload").Status);
         }
 
         [Fact]
