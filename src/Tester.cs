@@ -729,7 +729,7 @@ namespace ACT
             if (shared.Count > 0) FileCopyTest("This Remote Desktop session", shared[0]);
         }
 
-        void FileCopyTest(string G, string drive)
+        void FileCopyTest(string group, string drive)
         {
             // Writable spots on your PC; Public folders work for every normal Windows user
             string[] candidates = {
@@ -755,14 +755,14 @@ namespace ACT
 
                     double wMBs = (data.Length / 1048576.0) / wr;
                     double rMBs = (data.Length / 1048576.0) / rd;
-                    Add(G, "File copy to/from your PC", wMBs >= 1.0 ? Status.Pass : wMBs >= 0.3 ? Status.Warn : Status.Fail,
+                    Add(group, "File copy to/from your PC", wMBs >= 1.0 ? Status.Pass : wMBs >= 0.3 ? Status.Warn : Status.Fail,
                         string.Format("5 MB test: {0:0.0} MB/s to your PC, {1:0.0} MB/s from your PC{2}", wMBs, rMBs,
                                       back.Length == data.Length ? string.Empty : " - DATA MISMATCH"));
                     return;
                 }
                 catch { try { File.Delete(tmp); } catch { } }
             }
-            Add(G, "File copy to/from your PC", Status.Warn, "Could not write a test file to drive " + drive + " on your PC (permissions or the drive is read-only).");
+            Add(group, "File copy to/from your PC", Status.Warn, "Could not write a test file to drive " + drive + " on your PC (permissions or the drive is read-only).");
         }
 
         void TestStability(int pctFrom, int pctTo)

@@ -48,7 +48,7 @@ namespace ACT
 
             // -------------------------------------------------- options
             Panel opts = new Panel { Dock = DockStyle.Top, Height = 54, Padding = new Padding(12) };
-            Label l1 = new Label { Text = "Your data center:", AutoSize = true, Location = new Point(16, 19) };
+            Label dcLabel = new Label { Text = "Your data center:", AutoSize = true, Location = new Point(16, 19) };
             _dc = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(126, 15), Width = 170 };
             _dc.Items.Add("-- select --");
             foreach (string[] d in Config.DataCenters)
@@ -58,7 +58,7 @@ namespace ACT
             if (saved != null && _dc.Items.Contains(saved))
                 _dc.SelectedItem = saved;
 
-            Label l2 = new Label { Text = "Stability test:", AutoSize = true, Location = new Point(316, 19) };
+            Label lenLabel = new Label { Text = "Stability test:", AutoSize = true, Location = new Point(316, 19) };
             _len = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(406, 15), Width = 110 };
             foreach (int m in new int[] { 1, 3, 5, 10, 15 })
                 _len.Items.Add(m + (m == 1 ? " minute" : " minutes"));
@@ -70,7 +70,7 @@ namespace ACT
             _start.Click += (s, e) => StartTest();
             _stop.Click += (s, e) => { if (_tester != null) _tester.Stop(); _stop.Enabled = false; };
 
-            opts.Controls.AddRange(new Control[] { l1, _dc, l2, _len, _start, _stop });
+            opts.Controls.AddRange(new Control[] { dcLabel, _dc, lenLabel, _len, _start, _stop });
 
             // -------------------------------------------------- progress
             Panel prog = new Panel { Dock = DockStyle.Top, Height = 50 };
