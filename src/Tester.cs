@@ -791,7 +791,7 @@ namespace ACT
                     curRun = 0;
                     samples.Add(ms);
                     double avgSoFar = samples.Average();
-                    if (samples.Count > 10 && ms > Math.Max(150, avgSoFar * 2.0)) _stabSpikes++;
+                    if (samples.Count > 10 && ms > Math.Max(Config.LatencyFair, avgSoFar * 2.0)) _stabSpikes++;
                 }
                 if (Sample != null) Sample(ms);
 

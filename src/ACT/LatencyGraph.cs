@@ -88,7 +88,7 @@ namespace ACT
 
         private static void DrawLine(Graphics g, List<PointF> pts)
         {
-            using (Pen p = new Pen(Color.FromArgb(243, 146, 55), 2f))
+            using (Pen p = new Pen(MainForm.Orange, 2f))
                 g.DrawLines(p, pts.ToArray());
         }
     }

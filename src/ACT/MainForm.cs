@@ -12,7 +12,7 @@ namespace ACT
 {
     internal class MainForm : Form
     {
-        private static readonly Color Orange = Color.FromArgb(243, 146, 55);
+        internal static readonly Color Orange = Color.FromArgb(243, 146, 55);
         private static readonly Color Dark = Color.FromArgb(51, 51, 51);
 
         private ComboBox _dc, _len;
